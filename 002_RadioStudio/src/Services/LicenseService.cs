@@ -205,7 +205,7 @@ public sealed class LicenseService
         {
             Environment.MachineName,
             Environment.UserDomainName,
-            WindowsIdentity.GetCurrent().User?.Value ?? string.Empty,
+            OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().User?.Value ?? string.Empty : string.Empty,
             ReadMachineGuid()
         };
 

@@ -1,0 +1,6 @@
+namespace RadioStudio.Models;
+
+public enum JinglePlaybackMode
+{
+    EveryTrack
+}

@@ -1,0 +1,5 @@
+namespace RadioStudio.Models;
+
+public enum JingleSelectionMode
+{
+}
