@@ -3,7 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-packages=(mono-complete xvfb libmp3lame0)
+packages=(mono-complete xvfb libmp3lame0 icecast2)
 missing=()
 for package in "${packages[@]}"; do
     dpkg -s "$package" >/dev/null 2>&1 || missing+=("$package")
@@ -15,4 +15,24 @@ fi
 
 dotnet build 001_RadioStudioUpdater
 dotnet build 002_RadioStudio
+
+# The streaming server for the broadcast tests: Debian's icecast2 with stubs/icecast/icecast.xml.
+icecast_dir=/tmp/radiostudio-icecast
+stop_icecast() {
+    if [ -f "$icecast_dir/icecast.pid" ]; then
+        kill "$(cat "$icecast_dir/icecast.pid")" 2>/dev/null || true
+        rm -f "$icecast_dir/icecast.pid"
+        sleep 1
+    fi
+}
+stop_icecast
+mkdir -p "$icecast_dir"
+chown nobody:nogroup "$icecast_dir"
+icecast2 -b -c stubs/icecast/icecast.xml >/dev/null
+trap stop_icecast EXIT
+for _ in $(seq 50); do
+    python3 -c 'import json, urllib.request; json.load(urllib.request.urlopen("http://127.0.0.1:18000/status-json.xsl"))' 2>/dev/null && break
+    sleep 0.2
+done
+
 dotnet test tests/RadioStudio.Tests

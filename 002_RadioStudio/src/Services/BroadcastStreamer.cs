@@ -1413,7 +1413,7 @@ public sealed class BroadcastStreamer : IDisposable
         var connectTask = client.ConnectAsync(host, port);
         // The connect is bounded at 4 s; a timeout throws TimeoutException, which callers treat as
         // a cue to try the next port.
-        if (!connectTask.Wait(TimeSpan.FromMilliseconds(4000)))
+        if (Task.WaitAny(new Task[] { connectTask }, TimeSpan.FromMilliseconds(4000)) < 0)
         {
             try { client.Close(); client.Dispose(); } catch { }
             throw new TimeoutException($"Sunucuya bağlanılamadı ({host}:{port} zaman aşımı).");
