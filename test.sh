@@ -3,7 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-packages=(mono-complete xvfb libmp3lame0 icecast2)
+packages=(mono-complete xvfb libmp3lame0 icecast2 xdotool x11-utils curl)
 missing=()
 for package in "${packages[@]}"; do
     dpkg -s "$package" >/dev/null 2>&1 || missing+=("$package")
@@ -15,6 +15,7 @@ fi
 
 dotnet build 001_RadioStudioUpdater
 dotnet build 002_RadioStudio
+dotnet build stubs/update-server/installer -o stubs/update-server/www
 
 # The streaming server for the broadcast tests: Debian's icecast2 with stubs/icecast/icecast.xml.
 icecast_dir=/tmp/radiostudio-icecast
@@ -36,3 +37,6 @@ for _ in $(seq 50); do
 done
 
 dotnet test tests/RadioStudio.Tests
+
+# The updater's jobs under Mono and Xvfb against the update-server stand-in.
+xvfb-run -a tests/updater/run.sh

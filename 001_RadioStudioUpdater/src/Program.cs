@@ -19,9 +19,10 @@ internal static class Program
 
 internal sealed class UpdaterForm : Form
 {
-    private const string ManifestUrl = "https://cdn.example/radio/version.json";
-    private const string AltManifestUrl = "https://cdn.example/radio/versiyon.json";
-    private const string FallbackSetupUrl = "https://cdn.example/radio/BRAVANIA-RadioStudio-Setup.exe";
+    private static readonly string s_updateBaseUrl = Environment.GetEnvironmentVariable("RADIOSTUDIO_UPDATE_URL") ?? "https://cdn.example/radio";
+    private static readonly string ManifestUrl = s_updateBaseUrl + "/version.json";
+    private static readonly string AltManifestUrl = s_updateBaseUrl + "/versiyon.json";
+    private static readonly string FallbackSetupUrl = s_updateBaseUrl + "/BRAVANIA-RadioStudio-Setup.exe";
     private static readonly JsonSerializerOptions s_jsonOptions = new()
     {
         PropertyNameCaseInsensitive = true
