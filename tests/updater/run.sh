@@ -13,8 +13,10 @@ check() { # description, then the test command
     if "${@:2}" >/dev/null; then echo "  ok: $1"; else echo "  FAILED: $1"; failures=$((failures + 1)); fi
 }
 
-# Serves $site on 127.0.0.1:$port, starts the updater with a TMPDIR and HOME of its own and presses the button.
+# Serves $site on 127.0.0.1:$port, starts the updater with a TMPDIR and HOME of its own and presses a
+# button, by default "Kontrol Et ve Güncelle" (Left 280, Top 164, 240x34 in the window).
 start_and_press() {
+    local button_x=${1:-400}
     log="$case_dir/server.log"
     python3 -m http.server --bind 127.0.0.1 "$port" --directory "$site" >"$log" 2>&1 &
     server=$!
@@ -30,8 +32,7 @@ start_and_press() {
     done
     eval "$(xdotool getwindowgeometry --shell "$window")"
     sleep 1
-    # The button "Kontrol Et ve Güncelle": Left 280, Top 164, 240x34 in the window.
-    xdotool mousemove $((X + 400)) $((Y + 181)) click 1
+    xdotool mousemove $((X + button_x)) $((Y + 181)) click 1
 }
 
 finish() {
@@ -81,6 +82,12 @@ sleep 4
 check "the download was asked for and failed" grep -q '"GET /missing-setup.exe?t=[0-9]* HTTP/1.1" 404' "$log"
 check "the updater stays open with its warning box" test "$(boxes)" -ge 2 -a -n "$(kill -0 "$app" && echo alive)"
 check "nothing was started" test ! -e "$case_dir/tmp/setup-started.log"
+finish
+
+new_case "U4: Kapat closes the window"
+start_and_press 195 # "Kapat": Left 130, Top 164, 130x34
+check "the updater closes" exited_within 10
+check "nothing was requested" test "$(grep -c '"GET ' "$log")" -eq 0
 finish
 
 echo "$passed passed, $failed failed"
