@@ -7,7 +7,7 @@ namespace NAudio.Lame;
 
 public static class LameDLL
 {
-    /// <summary>Loads libmp3lame.so.0 once; the folders the package would search are not used here.</summary>
+    /// <summary>Loads libmp3lame.so.0 from the system's library path; the folders the package would search are not used here.</summary>
     public static bool LoadNativeDLL(params string[] rootPaths)
     {
         return NativeLibrary.TryLoad(LibMp3Lame.LibraryName, out _);

@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# U1-U3: the built RadioStudioUpdater.exe under Mono, run as a user does against the update-server
+# U1-U4: the built RadioStudioUpdater.exe under Mono, run as a user does against the update-server
 # stand-in: "Kontrol Et ve Güncelle" is pressed with xdotool. Run inside xvfb-run (./test.sh does).
 set -u
 root=$(cd "$(dirname "$0")/../.." && pwd)
@@ -8,6 +8,9 @@ served="$root/stubs/update-server/www"
 port=18080
 passed=0
 failed=0
+
+# The updater's window and its message boxes, which share its caption.
+windows() { xdotool search --name '^BRAVANIA Radio Studio G' 2>/dev/null; }
 
 check() { # description, then the test command
     if "${@:2}" >/dev/null; then echo "  ok: $1"; else echo "  FAILED: $1"; failures=$((failures + 1)); fi
@@ -26,7 +29,7 @@ start_and_press() {
     app=$!
     window=
     for _ in $(seq 100); do
-        window=$(xdotool search --name '^BRAVANIA Radio Studio G' 2>/dev/null | head -1)
+        window=$(windows | head -1)
         [ -n "$window" ] && break
         sleep 0.2
     done
@@ -51,7 +54,7 @@ new_case() {
 }
 
 exited_within() { for _ in $(seq $(($1 * 5))); do kill -0 "$app" 2>/dev/null || return 0; sleep 0.2; done; return 1; }
-boxes() { xdotool search --name '^BRAVANIA Radio Studio G' 2>/dev/null | wc -l; }
+boxes() { windows | wc -l; }
 
 new_case "U2: a newer version is downloaded, started, and the updater closes"
 cp "$served"/* "$site"/
